@@ -421,6 +421,7 @@ namespace TelreTor
         [WebMethod]
         public DataSet GetErrAndPotv(string ekod)
         {
+            if (ReadINI() == -1) return null;
             DS1 = new DataSet();
             return Get_ErrorFile_PotvLich(ekod);
         }
