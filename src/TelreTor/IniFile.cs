@@ -5,7 +5,7 @@ namespace TelreTor
 {
     public class IniFile
     {
-        public string path;
+        private string path;
 
         public IniFile(string INIPath)
         {
