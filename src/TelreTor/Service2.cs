@@ -58,6 +58,7 @@ namespace TelreTor
             try
             {
                 string file = pathDir + tname + "-" + Guid.NewGuid().ToString("N") + ".xml";
+                if (!InFolder(file, pathDir)) return "-1 | Не могу сохранить!";
                 FileStream filestream = new FileStream(file, FileMode.Create, FileAccess.Write);
 
                 byte[] bytes_in_file = System.Text.Encoding.UTF8.GetBytes(str);
@@ -86,7 +87,7 @@ namespace TelreTor
             foreach (DataRow dr in DT.Rows)
             {
                 str_fnm = dir_name + dr["FileName"];
-                if (File.Exists(str_fnm))
+                if (File.Exists(str_fnm) && InFolder(str_fnm, dir_name))
                 {
                     str_ver = FileVersionInfo.GetVersionInfo(str_fnm).ProductVersion;
                     if (str_ver != dr["FileVersion"].ToString())
@@ -122,7 +123,7 @@ namespace TelreTor
             foreach (DataRow dr in DT1.Rows)
             {
                 str_fnm = dir_name + dr["FileName"].ToString();
-                if (File.Exists(str_fnm))
+                if (File.Exists(str_fnm) && InFolder(str_fnm, dir_name))
                 {
                     DateTime lastwrite = File.GetLastWriteTimeUtc(str_fnm);
                     if (lastwrite > Convert.ToDateTime(dr["FileLastWrite"]))
@@ -421,7 +422,7 @@ namespace TelreTor
         [WebMethod]
         public DataSet GetErrAndPotv(string ekod)
         {
-            if (ReadINI() == -1) return null;
+            if (ReadINI() == -1 || Path.GetFileName(ekod) != ekod) return null;
             DS1 = new DataSet();
             return Get_ErrorFile_PotvLich(ekod);
         }
@@ -497,6 +498,11 @@ namespace TelreTor
                     MessageBox.Show(ex.Message);
                 }
             }
+        }
+
+        private static bool InFolder(string file, string folder)
+        {
+            return Path.GetFullPath(file).StartsWith(Path.GetFullPath(folder), StringComparison.Ordinal);
         }
 
         private DataSet SetUtcDateTime(DataTable sr)
