@@ -183,7 +183,7 @@ namespace TelreTor
                     
                     if (dr["filename"].ToString() != "TASDIQ")
                     {
-                        byte[] fil0 = (byte[])dr["b01"];
+                        byte[] fil0 = dr["b01"] as byte[];
                         if (fil0 != null)
                         {
                             FileStream fileStream = File.Open(fn, FileMode.Create);
@@ -269,9 +269,15 @@ namespace TelreTor
             connection = new MySqlConnection(connectstr1);
             MySqlCommand command = connection.CreateCommand();
             command.CommandText = Query;
-            connection.Open();
-            command.ExecuteNonQuery();
-            connection.Close();
+            try
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
+            finally
+            {
+                connection.Close();
+            }
         }
 
         private static string SafeIdList(string str_id)
@@ -465,7 +471,10 @@ namespace TelreTor
                 }
                 DS1.Tables.Add(dtb2);
             }
-            catch {}
+            catch (Exception ex1)
+            {
+                throw new Exception(ex1.Message);
+            }
             return DS1;
         }
 
@@ -495,7 +504,7 @@ namespace TelreTor
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message);
+                    throw new Exception(ex.Message);
                 }
             }
         }
