@@ -53,7 +53,6 @@ namespace TelreTor
         public string KU(string str, string tname)
         {
             string answer = "0";
-            string str_err = string.Empty;
             if (ReadINI() == -1) return "-1";
             try
             {
@@ -117,8 +116,6 @@ namespace TelreTor
 
             string dir_name = pathDir + "\\UpDate\\";
             CheckAndCreate(dir_name);
-
-            DirectoryInfo Folder = new DirectoryInfo(dir_name);
 
             foreach (DataRow dr in DT1.Rows)
             {
@@ -518,7 +515,6 @@ namespace TelreTor
         {
             DataSet dts = new DataSet();
             dts.Locale = CultureInfo.InvariantCulture;
-            DataSet tempDS = dts;
 
             DataTable DT = sr.Clone();
             bool containDateTime = false;
@@ -537,13 +533,13 @@ namespace TelreTor
                 {
                     DT.ImportRow(dr);
                 }
-                tempDS.Tables.Add(DT);
+                dts.Tables.Add(DT);
             }
             else
             {
-                tempDS.Tables.Add(sr.Copy());
+                dts.Tables.Add(sr.Copy());
             }
-            return tempDS;
+            return dts;
         }
 
         private string GetMD5Hash(string input)
@@ -554,7 +550,7 @@ namespace TelreTor
             System.Text.StringBuilder s = new System.Text.StringBuilder();
             foreach (byte b in bs)
             {
-                s.Append(b.ToString("x2").ToString());
+                s.Append(b.ToString("x2"));
             }
             return s.ToString();
         }
