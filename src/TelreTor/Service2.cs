@@ -180,11 +180,11 @@ namespace TelreTor
                     
                     if (dr["filename"].ToString() != "TASDIQ")
                     {
-                        byte[] fil0 = dr["b01"] as byte[];
-                        if (fil0 != null)
+                        byte[] bytes = dr["b01"] as byte[];
+                        if (bytes != null)
                         {
                             FileStream fileStream = File.Open(fn, FileMode.Create);
-                            fileStream.Write(fil0, 0, fil0.Length);
+                            fileStream.Write(bytes, 0, bytes.Length);
                             fileStream.Close();
                         }
                     }
@@ -433,40 +433,40 @@ namespace TelreTor
         private DataSet Get_ErrorFile_PotvLich(string emb_kod)
         {
             string file;
-            DataTable dtb1 = new DataTable("Err");
-            DataTable dtb2 = new DataTable();
+            DataTable dtbErr = new DataTable("Err");
+            DataTable dtbPotv = new DataTable();
 
-            string pathppov = pathArx + "errors\\";
+            string pathArxSub = pathArx + "errors\\";
             CheckAndCreate(pathArx);
-            CheckAndCreate(pathppov);
+            CheckAndCreate(pathArxSub);
             try
             {
                 string filter = emb_kod + ".???*.xml";
                 string[] files = Directory.GetFiles(pathErr, filter);
 
-                dtb1.Clear();
+                dtbErr.Clear();
                 for (int i = 0; i < files.Length; i++)
                 {
-                    dtb1.ReadXml(files[i]);
+                    dtbErr.ReadXml(files[i]);
                     file = emb_kod + "-Err-" + Guid.NewGuid().ToString("N") + ".xml";
-                    File.Move(files[i], pathppov + file);
+                    File.Move(files[i], pathArxSub + file);
                 }
-                DS1.Tables.Add(dtb1);
+                DS1.Tables.Add(dtbErr);
 
-                pathppov = pathArx + "potv_lich\\";
-                CheckAndCreate(pathppov);
+                pathArxSub = pathArx + "potv_lich\\";
+                CheckAndCreate(pathArxSub);
 
                 filter = emb_kod + "-*.xml";
                 files = Directory.GetFiles(pathPotv, filter);
 
-                dtb2.Clear();
+                dtbPotv.Clear();
                 for (int i = 0; i < files.Length; i++)
                 {
-                    dtb2.ReadXml(files[i]);
+                    dtbPotv.ReadXml(files[i]);
                     file = emb_kod + "-Potv-" + Guid.NewGuid().ToString("N") + ".xml";
-                    File.Move(files[i], pathppov + file);
+                    File.Move(files[i], pathArxSub + file);
                 }
-                DS1.Tables.Add(dtb2);
+                DS1.Tables.Add(dtbPotv);
             }
             catch (Exception ex1)
             {
@@ -544,9 +544,9 @@ namespace TelreTor
 
         private string GetMD5Hash(string input)
         {
-            MD5CryptoServiceProvider x = new MD5CryptoServiceProvider();
+            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             byte[] bs = Encoding.UTF8.GetBytes(input);
-            bs = x.ComputeHash(bs);
+            bs = md5.ComputeHash(bs);
             System.Text.StringBuilder s = new System.Text.StringBuilder();
             foreach (byte b in bs)
             {
